@@ -3,7 +3,7 @@ namespace HarmonyLib
 {
     public static class HarmonyExtensions
     {
-        // Removes only the patches that this Harmony instance made.
+        // Removes every patch made under this instance's Id, by this or another instance of that Id.
         public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
     }
 }

@@ -127,7 +127,7 @@ namespace VelteVio.ExpandedBiomeFix
                     instruction.operand = typeof(Plugin).GetMethod(nameof(GridSize));
                     dimensions++;
                 }
-                else if (instruction.opcode == OpCodes.Ldc_R4 && instruction.operand is float value2 && value2 == 10500f * 10500f)
+                else if (instruction.opcode == OpCodes.Ldc_R4 && instruction.operand is float floatValue && floatValue == 10500f * 10500f)
                 {
                     instruction.opcode = OpCodes.Call;
                     instruction.operand = typeof(Plugin).GetMethod(nameof(RadiusSquared));

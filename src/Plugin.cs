@@ -148,10 +148,10 @@ namespace VelteVio.ExpandedBiomeFix
             {
                 object data = entry.Value;
                 ICollection all = AccessTools.Field(data.GetType(), "AllPoints").GetValue(data) as ICollection;
-                ICollection water = AccessTools.Field(data.GetType(), "AllPointsAboveSeaLevel").GetValue(data) as ICollection;
+                ICollection aboveWater = AccessTools.Field(data.GetType(), "AllPointsAboveSeaLevel").GetValue(data) as ICollection;
                 // A missing point collection counts as 0, so logging does not stop on an
                 // incomplete biome entry.
-                parts.Add(entry.Key + "=" + (all != null ? all.Count : 0) + "/" + (water != null ? water.Count : 0));
+                parts.Add(entry.Key + "=" + (all != null ? all.Count : 0) + "/" + (aboveWater != null ? aboveWater.Count : 0));
             }
             Log.LogInfo("Biome coverage (all/above water): " + string.Join(", ", parts));
         }
